@@ -8,7 +8,7 @@ namespace checkver
 {
     class Program
     {
-        private static readonly string sitesFilePath = AppDomain.CurrentDomain.BaseDirectory + "\\sites.txt";
+        private static readonly string sitesFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "sites.txt");
         private static readonly List<string> sites = new List<string>();
         private static Dictionary<string, bool> packages = new Dictionary<string, bool>();
         private const string HELP = "checkver <option> <parameters>";
