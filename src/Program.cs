@@ -145,9 +145,9 @@ namespace checkver
 
                                                 // Walks back from the last version and stops at the
                                                 // first one whose text contains neither "alpha" nor
-                                                // "beta"; the loop stops before index 0, so the
-                                                // first listed version is never picked here.
-                                                while (size > 0)
+                                                // "beta", down to and including the first listed
+                                                // version.
+                                                while (size >= 0)
                                                 {
                                                     if (!node0.ChildNodes[size].ChildNodes[0].Value.Contains("alpha") && !node0.ChildNodes[size].ChildNodes[0].Value.Contains("beta"))
                                                     {
