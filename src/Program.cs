@@ -111,7 +111,6 @@ namespace checkver
                             if (resp.StatusCode == HttpStatusCode.OK)
                             {
                                 Console.WriteLine(site + package.Key);
-                                packs[package.Key] = true;
 
                                 XmlDocument xml = new XmlDocument();
                                 // With no resolver, external DTDs and entities in the downloaded
@@ -121,7 +120,8 @@ namespace checkver
                                 {
                                     // The metadata is downloaded a second time with WebClient; the
                                     // HttpWebResponse is only used for its status code.
-                                    xml.Load(wc.OpenRead(site + package.Key));
+                                    using (Stream stream = wc.OpenRead(site + package.Key))
+                                        xml.Load(stream);
                                 }
 
                                 XmlNodeList nodeList = xml.ChildNodes;
@@ -160,6 +160,7 @@ namespace checkver
                                             break;
                                     }
                                 }
+                                packs[package.Key] = true;
                             }
                         }
                     }
@@ -170,6 +171,7 @@ namespace checkver
                         if (ex.Response == null)
                             continue;
                         var code = ((HttpWebResponse)ex.Response).StatusCode;
+                        ex.Response.Close();
                         switch (code)
                         {
                             // A 404 only means this site lacks the package, so nothing is printed;
@@ -185,7 +187,7 @@ namespace checkver
                     {
                         // A NullReferenceException, such as when metadata or versioning is absent
                         // and FindNodeByName returns null, moves on to the next site without any
-                        // output.
+                        // output, and the package is not marked found by this site.
                         if (ex is NullReferenceException)
                             continue;
                         while (ex != null)

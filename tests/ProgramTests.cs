@@ -34,7 +34,8 @@ namespace checkver.Tests
         }
 
         /// <summary>
-        /// /err/ answers 500, /repo/ serves two packages' metadata, anything else is 404.
+        /// /err/ answers 500, /repo/ serves three packages' metadata (bare has no versioning),
+        /// anything else is 404.
         /// </summary>
         private void Serve(IAsyncResult result)
         {
@@ -52,6 +53,8 @@ namespace checkver.Tests
             else if (path == "/repo/org/example/gadget/maven-metadata.xml")
                 body = "<metadata><versioning><versions><version>1.0</version><version>1.1-beta2</version>"
                     + "<version>2.0-alpha1</version></versions></versioning></metadata>";
+            else if (path == "/repo/org/example/bare/maven-metadata.xml")
+                body = "<metadata></metadata>";
             context.Response.StatusCode = path.StartsWith("/err/") ? 500 : body == null ? 404 : 200;
             if (body != null)
             {
@@ -97,19 +100,22 @@ namespace checkver.Tests
             string sites = server + "err/\n" + server + "none/\n" + unreachable + "\n" + server + "repo/\n";
             File.WriteAllText(sitesFile, sites);
 
-            string output = Run("org.example:widget", "nocolon", "org.example:gadget", "org.example:missing");
+            string output = Run("org.example:widget", "nocolon", "org.example:gadget", "org.example:bare", "org.example:missing");
 
             string widget = "org/example/widget/maven-metadata.xml";
             string gadget = "org/example/gadget/maven-metadata.xml";
+            string bare = "org/example/bare/maven-metadata.xml";
             string missing = "org/example/missing/maven-metadata.xml";
             Assert.Equal(
                 server + "err/" + widget + " -> InternalServerError\n" + server + "repo/" + widget + "\n"
                 + "Release = 2.0.0\nLatest = 2.1.0\nLast update = 20261201120000\n\n"
                 + server + "err/" + gadget + " -> InternalServerError\n" + server + "repo/" + gadget + "\n"
                 + "Release = 1.0\nLatest = 2.0-alpha1\nLast update = \n\n"
+                + server + "err/" + bare + " -> InternalServerError\n" + server + "repo/" + bare + "\n"
+                + "Release = \nLatest = \nLast update = \n\n"
                 + server + "err/" + missing + " -> InternalServerError\n"
                 + "Release = \nLatest = \nLast update = \n\n"
-                + "Missing URLs for those packages:\n" + missing + "\n\n",
+                + "Missing URLs for those packages:\n" + bare + "\n" + missing + "\n\n",
                 output);
             Assert.Equal(sites, File.ReadAllText(sitesFile));
         }
