@@ -128,20 +128,20 @@ namespace checkver
                                 nodeList = FindNodeByName(nodeList, "metadata").ChildNodes;
                                 nodeList = FindNodeByName(nodeList, "versioning").ChildNodes;
 
-                                foreach (XmlNode node0 in nodeList)
+                                foreach (XmlNode node in nodeList)
                                 {
-                                    switch (node0.Name)
+                                    switch (node.Name)
                                     {
-                                        case "latest": latest = node0.ChildNodes[0].Value; break;
-                                        case "release": release = node0.ChildNodes[0].Value; break;
-                                        case "lastUpdated": lastUpdate = node0.ChildNodes[0].Value; break;
+                                        case "latest": latest = node.ChildNodes[0].Value; break;
+                                        case "release": release = node.ChildNodes[0].Value; break;
+                                        case "lastUpdated": lastUpdate = node.ChildNodes[0].Value; break;
                                         case "versions":
                                             {
-                                                int size = node0.ChildNodes.Count - 1;
+                                                int size = node.ChildNodes.Count - 1;
                                                 // Only fills latest when no latest element came
                                                 // before versions in the document; the last listed
                                                 // version is taken as the newest.
-                                                if (latest == null) latest = node0.ChildNodes[size].ChildNodes[0].Value;
+                                                if (latest == null) latest = node.ChildNodes[size].ChildNodes[0].Value;
 
                                                 // Walks back from the last version and stops at the
                                                 // first one whose text contains neither "alpha" nor
@@ -149,9 +149,9 @@ namespace checkver
                                                 // version.
                                                 while (size >= 0)
                                                 {
-                                                    if (!node0.ChildNodes[size].ChildNodes[0].Value.Contains("alpha") && !node0.ChildNodes[size].ChildNodes[0].Value.Contains("beta"))
+                                                    if (!node.ChildNodes[size].ChildNodes[0].Value.Contains("alpha") && !node.ChildNodes[size].ChildNodes[0].Value.Contains("beta"))
                                                     {
-                                                        release = node0.ChildNodes[size].ChildNodes[0].Value;
+                                                        release = node.ChildNodes[size].ChildNodes[0].Value;
                                                         break;
                                                     }
                                                     size--;
