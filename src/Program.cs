@@ -53,14 +53,14 @@ namespace checkver
             {
                 try
                 {
-                    // An argument with no colon makes tmp[1] throw, and a repeated package makes
+                    // An argument with no colon makes parts[1] throw, and a repeated package makes
                     // Add throw; both are dropped by the empty catch.
-                    string[] tmp = arg.Split(':');
+                    string[] parts = arg.Split(':');
                     // Turns "group.id:artifact" into "group/id/artifact/maven-metadata.xml", e.g.
                     // "org.foo:bar" gives "org/foo/bar/maven-metadata.xml". Each site line is
                     // prefixed to this as is, so it needs its own trailing slash.
-                    string str = tmp[0].Replace('.', '/') + '/' + tmp[1] + "/maven-metadata.xml";
-                    packages.Add(str, false);
+                    string metadataPath = parts[0].Replace('.', '/') + '/' + parts[1] + "/maven-metadata.xml";
+                    packages.Add(metadataPath, false);
                 }
                 catch (Exception) { }
             }
